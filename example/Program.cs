@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace Example
 {
@@ -7,7 +9,7 @@ namespace Example
     /// </summary>
     static class Program
     {
-        const string Usage = "usage: example eol unix|dos|formfeed|none FILE";
+        const string Usage = "usage: example eol unix|dos|formfeed|none FILE | devices | burn DEVICE PARTITION FILE | watch";
 
         [STAThread]
         static int Main(string[] args)
@@ -23,6 +25,31 @@ namespace Example
                     case "formfeed": eol.ConvertToFormFeed(args[2]); return 0;
                     case "none": eol.ConvertToNone(args[2]); return 0;
                 }
+            }
+            if (verb == "devices" && args.Length == 1)
+            {
+                var api = new AMLApi.AMLogicUSBApi();
+                Console.WriteLine("Devices: " + api.Devices());
+                Console.WriteLine("Scan: " + api.Scan);
+                return 0;
+            }
+            if (verb == "burn" && args.Length == 4)
+            {
+                Console.WriteLine(new AMLApi.AMLogicUSBApi().BurnPartition(int.Parse(args[1]), args[2], args[3]));
+                return 0;
+            }
+            if (verb == "watch" && args.Length == 1)
+            {
+                var api = new AMLApi.AMLogicUSBApi();
+                api.DeviceAdded += (s, e) => Console.WriteLine("DeviceAdded");
+                api.DeviceRemoved += (s, e) => Console.WriteLine("DeviceRemoved");
+                Console.WriteLine("Watching, Enter ends.");
+                // The API's polling timer ticks while messages are pumped, until Enter is read.
+                var enter = new Thread(() => Console.ReadLine());
+                enter.Start();
+                while (enter.IsAlive)
+                    Application.DoEvents();
+                return 0;
             }
             Console.WriteLine(Usage);
             return 1;

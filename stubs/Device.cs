@@ -14,7 +14,8 @@ namespace Stubs
     /// </summary>
     static class Device
     {
-        public static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device");
+        // The tools are started as "...bin\\update.exe", which Mono's BaseDirectory does not split.
+        public static readonly string Folder = Path.Combine(Path.GetDirectoryName(typeof(Device).Assembly.Location.Replace('\\', '/')), "device");
         static readonly string EnvFile = Path.Combine(Folder, "env"), ModeFile = Path.Combine(Folder, "mode");
 
         public static bool Plugged { get { return Directory.Exists(Folder); } }

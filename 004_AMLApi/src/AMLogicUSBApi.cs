@@ -72,6 +72,9 @@ namespace AMLApi
                     RedirectStandardOutput = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                 };
+                // The callers wrap the path in quotes; Mono's Process.Start refuses a quoted file
+                // name, so the quotes are taken off here.
+                PS.FileName = PS.FileName.Trim('"');
 
                 Process process = new Process
                 {

@@ -1,0 +1,80 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using AMLApi;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("box")]
+    public class AMLApiTests
+    {
+        static readonly AMLogicUSBApi Api = new AMLogicUSBApi();
+        const string Listed = "[dev0] -port usb1 vid_1b8e&pid_c003 box0.USB: the stand-in box, plugged in and in Amlogic USB burning mode";
+
+        [Fact]
+        public void DevicesListsTheBoxAndNothingOnceUnplugged()
+        {
+            Assert.Equal(Listed + ";", Api.Devices());
+            Assert.Equal(Listed + "\n", Api.Scan);
+            Box.Unplug();
+            try { Assert.Equal("", Api.Devices()); }
+            finally { Box.Plug(); }
+        }
+
+        [Fact]
+        public void AwaitConnectionReturnsOnceTheBoxIsPluggedIn()
+        {
+            Box.Unplug();
+            Box.OnModal(Box.Plug);
+            Api.AwaitConnection();
+            Assert.True(Directory.Exists(Box.Bin + "device"));
+        }
+
+        [Fact]
+        public void BurnPartitionWritesTheFileIntoThePartition()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+            Box.OnModal(() => Application.OpenForms[Application.OpenForms.Count - 1].Close());
+            Assert.Contains("Burned 3000 bytes", Api.BurnPartition(0, "boot", file));
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Box.Bin + "device/boot.img"));
+        }
+
+        [Fact]
+        public void PollingRaisesDeviceRemovedAndDeviceAdded()
+        {
+            bool added = false, removed = false;
+            Api.DeviceAdded += (s, e) => added = true;
+            Api.DeviceRemoved += (s, e) => removed = true;
+            Box.Unplug();
+            Box.PumpUntil(() => removed);
+            added = false;
+            Box.Plug();
+            Box.PumpUntil(() => added);
+            Assert.True(removed && added);
+        }
+
+        [Fact]
+        public void LoggerAppendsToTheLogFile()
+        {
+            Api.Logger("a line for the log");
+            Assert.Contains(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "Logs"), f => File.ReadAllText(f).Contains("a line for the log\n"));
+        }
+
+        [Fact]
+        public void UpdatePathPointsTheCallsAtAnotherTool()
+        {
+            string tool = Path.GetTempFileName();
+            File.WriteAllText(tool, "#!/bin/sh\necho 'other -port x other.USB'\n");
+            Process.Start("chmod", "+x " + tool).WaitForExit();
+            var api = new AMLogicUSBApi();
+            api.UpdatePath = tool;
+            Assert.Equal("other -port x other.USB;", api.Devices());
+            api.UpdatePath = tool + ".missing";
+            Assert.Equal("other -port x other.USB;", api.Devices());
+        }
+    }
+}

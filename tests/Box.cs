@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The tests that share the stand-in box and the display run one at a time, in a domain whose
+    /// base folder ends with a separator as the program's does (the test host's under Mono does
+    /// not, and the code appends "bin\\update.exe" to it).
+    /// </summary>
+    [CollectionDefinition("box")]
+    public class ProgramFolder : ICollectionFixture<ProgramFolder>
+    {
+        public ProgramFolder()
+        {
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            if (!setup.ApplicationBase.EndsWith("/"))
+                setup.ApplicationBase += "/";
+        }
+    }
+
+    /// <summary>
+    /// Plugs and unplugs the stand-in box that the build puts in bin/device, and pumps messages.
+    /// </summary>
+    static class Box
+    {
+        public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory + "bin/"; } }
+
+        public static void Unplug()
+        {
+            if (Directory.Exists(Bin + "device"))
+                Directory.Move(Bin + "device", Bin + "unplugged");
+        }
+
+        public static void Plug()
+        {
+            if (Directory.Exists(Bin + "unplugged"))
+                Directory.Move(Bin + "unplugged", Bin + "device");
+        }
+
+        public static void PumpUntil(Func<bool> done, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+                Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Runs the action inside the next modal loop (a dialog or MessageBox shown after this call).
+        /// </summary>
+        public static Timer OnModal(Action action)
+        {
+            var timer = new Timer { Interval = 500 };
+            timer.Tick += (s, e) => { timer.Stop(); action(); };
+            timer.Start();
+            return timer;
+        }
+    }
+}
