@@ -46,9 +46,11 @@ namespace Tests
         [Fact]
         public void PollingRaisesDeviceRemovedAndDeviceAdded()
         {
+            // A new instance, so that the polling starts from the API's own first baseline.
+            var api = new AMLogicUSBApi();
             bool added = false, removed = false;
-            Api.DeviceAdded += (s, e) => added = true;
-            Api.DeviceRemoved += (s, e) => removed = true;
+            api.DeviceAdded += (s, e) => added = true;
+            api.DeviceRemoved += (s, e) => removed = true;
             Box.Unplug();
             Box.PumpUntil(() => removed);
             added = false;

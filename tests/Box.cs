@@ -4,12 +4,15 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
+// The display and the stand-in box are shared, so the tests run one at a time, on one thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
-    /// The tests that share the stand-in box and the display run one at a time, in a domain whose
-    /// base folder ends with a separator as the program's does (the test host's under Mono does
-    /// not, and the code appends "bin\\update.exe" to it).
+    /// The tests that use the program's folder run in a domain whose base folder ends with a
+    /// separator as the program's does (the test host's under Mono does not, and the code
+    /// appends "bin\\update.exe" to it).
     /// </summary>
     [CollectionDefinition("box")]
     public class ProgramFolder : ICollectionFixture<ProgramFolder>

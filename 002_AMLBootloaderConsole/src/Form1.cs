@@ -72,6 +72,8 @@ namespace AMLBootloaderConsole
                 if (lenght == startLineSyntax.Length + 1)
                 {
                     e.Handled = true;
+                    // Handled alone does not stop the key's character from deleting the space.
+                    e.SuppressKeyPress = true;
                 }
             }
            else if (e.KeyCode == Keys.Return)
@@ -90,7 +92,7 @@ namespace AMLBootloaderConsole
                     // execPath now points at fastboot.exe.
                     BackgroundShell(AppDomain.CurrentDomain.BaseDirectory + "bin\\update.exe", "bulkcmd \"fastboot\"");
                 }
-                else if (cmd == "init amlogic" && startLineSyntax != "root@boot:~#")
+                else if (cmd == "init amlogic" && startLineSyntax != "root@uboot:~#")
                 {
                     startLineSyntax = "root@uboot:~#";
                     execPath = AppDomain.CurrentDomain.BaseDirectory + "bin\\update.exe";
@@ -124,6 +126,8 @@ namespace AMLBootloaderConsole
                 richTextBox1.Text = richTextBox1.Text + "\n" + startLineSyntax;
                 ScrollToEnd(true);
                 e.Handled = true;
+                // Keeps the Return's line break out of the text, after the new prompt.
+                e.SuppressKeyPress = true;
             }
 
         }
@@ -179,13 +183,16 @@ namespace AMLBootloaderConsole
             bg.UseShellExecute = false;
             bg.CreateNoWindow = true;
             bg.RedirectStandardOutput = true;
+            bg.RedirectStandardError = true;
             bg.WindowStyle = ProcessWindowStyle.Hidden;
             Process proccess = new Process();
             proccess.StartInfo = bg;
             proccess.Start();
-            // Standard output is read to the end before WaitForExit, so a full pipe buffer cannot
-            // block the child while we wait on it.
+            // Standard output, then standard error (where fastboot writes its answers), is read to
+            // the end before WaitForExit, so a full pipe buffer cannot block the child while we
+            // wait on it; the tools' answers are far shorter than a pipe buffer.
             output = proccess.StandardOutput.ReadToEnd();
+            output += proccess.StandardError.ReadToEnd();
             proccess.WaitForExit();
             proccess.Dispose();
             });
