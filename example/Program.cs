@@ -9,7 +9,7 @@ namespace Example
     /// </summary>
     static class Program
     {
-        const string Usage = "usage: example eol unix|dos|formfeed|none FILE | devices | burn DEVICE PARTITION FILE | watch";
+        const string Usage = "usage: example eol unix|dos|formfeed|none FILE | devices | burn DEVICE PARTITION FILE | watch | recovery IN OUT";
 
         [STAThread]
         static int Main(string[] args)
@@ -49,6 +49,12 @@ namespace Example
                 enter.Start();
                 while (enter.IsAlive)
                     Application.DoEvents();
+                return 0;
+            }
+            if (verb == "recovery" && args.Length == 3)
+            {
+                var converter = new RecoveryConverterModule.RecoveryConverter(new AMLogger.Logger());
+                Console.WriteLine(converter.ConvertRecovery(args[1], args[2]));
                 return 0;
             }
             Console.WriteLine(Usage);

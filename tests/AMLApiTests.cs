@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using AMLApi;
 using Xunit;
 
@@ -28,7 +27,7 @@ namespace Tests
         public void AwaitConnectionReturnsOnceTheBoxIsPluggedIn()
         {
             Box.Unplug();
-            Box.OnModal(Box.Plug);
+            Box.Later(Box.Plug);
             Api.AwaitConnection();
             Assert.True(Directory.Exists(Box.Bin + "device"));
         }
@@ -38,8 +37,8 @@ namespace Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
-            Box.OnModal(() => Application.OpenForms[Application.OpenForms.Count - 1].Close());
-            Assert.Contains("Burned 3000 bytes", Api.BurnPartition(0, "boot", file));
+            using (Box.Answer(null))
+                Assert.Contains("Burned 3000 bytes", Api.BurnPartition(0, "boot", file));
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Box.Bin + "device/boot.img"));
         }
 

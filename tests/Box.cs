@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -52,12 +53,32 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs the action inside the next modal loop (a dialog or MessageBox shown after this call).
+        /// Runs the action a moment later, while messages are pumped.
         /// </summary>
-        public static Timer OnModal(Action action)
+        public static Timer Later(Action action)
         {
             var timer = new Timer { Interval = 500 };
             timer.Tick += (s, e) => { timer.Stop(); action(); };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>
+        /// Answers the dialogs that open from now on: presses the named button where a dialog has
+        /// one and closes the others (a MessageBox shown from a worker thread among them).
+        /// </summary>
+        public static Timer Answer(string button)
+        {
+            var before = Application.OpenForms.Cast<Form>().ToList();
+            var timer = new Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Except(before).ToList())
+                    if (button != null && form.Controls.Find(button, true).Length > 0)
+                        ((Button)form.Controls.Find(button, true)[0]).PerformClick();
+                    else
+                        form.Invoke((Action)form.Close);
+            };
             timer.Start();
             return timer;
         }

@@ -28,7 +28,7 @@ namespace Tests
             Box.Unplug();
             window = new Form1();
             text = (RichTextBox)window.Controls.Find("richTextBox1", true)[0];
-            Box.OnModal(() => { whileUnplugged = text.Text; Box.Plug(); });
+            Box.Later(() => { whileUnplugged = text.Text; Box.Plug(); });
             window.Show();
             window.Activate();
             Box.PumpUntil(() => text.Text.EndsWith("# "));

@@ -99,16 +99,15 @@ namespace RecoveryConverterModule
                         // Revert Contexts
                         LogInstance.Log(LogLineHead + "Re-adding contexts");
                         // Restores the saved context file in the same order it was saved, so it
-                        // overwrites the copy from the prebuilt ramdisk. File.Copy without
-                        // overwrite throws if the zip already held a file with that name.
+                        // overwrites the copy from the prebuilt ramdisk.
                         if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\file_contexts"))
-                            System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\file_contexts");
+                            System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\file_contexts", true);
                         else
                             if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\file_contexts.bin"))
                             AMLUnpacker.ConvertContexts(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\file_contexts.bin", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\file_contexts.bin");
                         else
                             if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts"))
-                            System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\plat_file_contexts");
+                            System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\plat_file_contexts", true);
 
                         System.Threading.Thread tmerpt = new System.Threading.Thread(() =>
                         {
