@@ -82,6 +82,7 @@ namespace Tests
         {
             string help = File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "docs/uboot.help");
             Assert.Equal("help\n" + help + "\nroot@uboot:~# ", Type("help"));
+            // The next command is still read whole from the new prompt.
             Assert.Contains("bootcmd=run storeboot", Type("printenv bootcmd"));
         }
 

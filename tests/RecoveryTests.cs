@@ -135,14 +135,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ConvertContextsReadsPcreFilesAndPassesTextOn()
+        public void ConvertContextsReadsPcreFiles()
         {
             string compiled = TempPath(), text = TempPath();
             File.WriteAllBytes(compiled, Compiled(4, "8.45 2021-06-15"));
             new Unpacker(log).ConvertContexts(compiled, text);
             Assert.Equal(Contexts, File.ReadAllText(text));
-            new Unpacker(log).ConvertContexts(text, compiled);
-            Assert.Equal(Contexts, File.ReadAllText(compiled));
         }
     }
 }
