@@ -65,8 +65,11 @@ namespace Tests
 
         /// <summary>
         /// Answers the dialogs that open from now on: presses the named button where a dialog has
-        /// one and closes the others (a MessageBox shown from a worker thread among them).
+        /// one and closes the others (a MessageBox shown from a worker thread among them). Answered
+        /// counts them.
         /// </summary>
+        public static int Answered;
+
         public static Timer Answer(string button)
         {
             var before = Application.OpenForms.Cast<Form>().ToList();
@@ -74,10 +77,13 @@ namespace Tests
             timer.Tick += (s, e) =>
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().Except(before).ToList())
+                {
+                    Answered++;
                     if (button != null && form.Controls.Find(button, true).Length > 0)
                         ((Button)form.Controls.Find(button, true)[0]).PerformClick();
                     else
                         form.Invoke((Action)form.Close);
+                }
             };
             timer.Start();
             return timer;

@@ -110,10 +110,14 @@ namespace Tests
         public void RunRunsTheScriptLinesButComments()
         {
             string script = Path.GetTempFileName();
-            File.WriteAllText(script, "# printenv baudrate\n\nprintenv bootcmd\n");
+            // Windows line endings too.
+            File.WriteAllText(script, "# printenv baudrate\r\n\r\nhelp\r\nprintenv bootcmd\n");
             string output = Type("run " + script);
+            Assert.Contains("root@uboot:~# help\n" + File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "docs/uboot.help"), output);
             Assert.Contains("root@uboot:~# printenv bootcmd\nbootcmd=run storeboot\n", output);
             Assert.DoesNotContain("baudrate", output);
+            // Without a name no script is found, and the console goes on.
+            Assert.EndsWith("Script not found: " + AppDomain.CurrentDomain.BaseDirectory + "\nroot@uboot:~# ", Type("run"));
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ConvertRecoveryRefusesAMissingFileNoChipAndNoImage()
+        public void ConvertRecoveryRefusesAMissingFileNoChipNoImageAndAnOutputItCannotWrite()
         {
             string input = TempPath(), logs = AppDomain.CurrentDomain.BaseDirectory + "Logs";
             var converter = new RecoveryConverter(log);
@@ -103,6 +103,12 @@ namespace Tests
                 Assert.False(converter.ConvertRecovery(input, input + ".out"));
             using (Box.Answer("S905W"))
                 Assert.False(converter.ConvertRecovery(input, input + ".out"));
+            // An earlier run's output, held open by another program, is not taken for this one's.
+            string image = MakeImage("file_contexts", Encoding.ASCII.GetBytes(Contexts));
+            File.WriteAllText(image + ".out", "an earlier run's output");
+            using (new FileStream(image + ".out", FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (Box.Answer("S905W"))
+                Assert.False(converter.ConvertRecovery(image, image + ".out"));
             string logged = string.Concat(Directory.GetFiles(logs, "AMLogger_*").Select(File.ReadAllText));
             Assert.Contains("[ERROR] : Failed to find target recovery", logged);
             Assert.Contains("[ERROR] : Processor type not supported", logged);

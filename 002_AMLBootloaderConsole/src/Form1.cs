@@ -108,7 +108,7 @@ namespace AMLBootloaderConsole
                     // Prints a fresh prompt first so the first script line lands on a prompt line
                     // that the Return handler can strip.
                     richTextBox1.Text = richTextBox1.Text + "\n" + startLineSyntax + " ";
-                    RunScript(cmd.Split(new char[0])[1]);
+                    RunScript(cmd.Split(new char[0]).ElementAtOrDefault(1) ?? "");
                 }
                 else
                 {
@@ -155,9 +155,17 @@ namespace AMLBootloaderConsole
 
         private void RunScript(String file)
         {
+            // The script is looked up in the app's directory, as the banner says.
+            file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+            if (!File.Exists(file))
+            {
+                richTextBox1.Text = richTextBox1.Text + "Script not found: " + file;
+                return;
+            }
             StreamReader myFile = new StreamReader(file);
             String fileLoc = myFile.ReadToEnd();
-            String[] fileLine = fileLoc.Split(new char[] { '\n' });
+            // Windows line endings are normalised, so no line keeps a trailing '\r'.
+            String[] fileLine = fileLoc.Replace("\r\n", "\n").Split(new char[] { '\n' });
             foreach (String line in fileLine)
             {
                 if (!String.IsNullOrWhiteSpace(line) && !line.StartsWith("#"))
@@ -187,7 +195,9 @@ namespace AMLBootloaderConsole
             bg.WindowStyle = ProcessWindowStyle.Hidden;
             Process proccess = new Process();
             proccess.StartInfo = bg;
-            proccess.Start();
+            // A tool that cannot be started gives its error as the output.
+            try { proccess.Start(); }
+            catch (System.ComponentModel.Win32Exception ex) { output = ex.Message; return; }
             // Standard output, then standard error (where fastboot writes its answers), is read to
             // the end before WaitForExit, so a full pipe buffer cannot block the child while we
             // wait on it; the tools' answers are far shorter than a pipe buffer.

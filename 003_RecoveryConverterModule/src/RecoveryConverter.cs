@@ -22,7 +22,7 @@ namespace RecoveryConverterModule
         }
 
         /// <summary>
-        /// Returns true only when the output file exists after repacking; every early exit removes
+        /// Returns true only when the repack succeeds and the output file exists; every early exit removes
         /// the temporary folder first.
         /// </summary>
         public bool ConvertRecovery(string inputFile, string outputFile)
@@ -109,20 +109,21 @@ namespace RecoveryConverterModule
                             if (System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts"))
                             System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\plat_file_contexts", true);
 
+                        bool repacked = false;
                         System.Threading.Thread tmerpt = new System.Threading.Thread(() =>
                         {
 
                             LogInstance.Log(LogLineHead + "Attempting rebuild of recovery..");
-                            AMLUnpacker.RepackKernel(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery", outputFile);
+                            repacked = AMLUnpacker.RepackKernel(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery", outputFile);
                         });
                         tmerpt.Start();
                         while (tmerpt.IsAlive)
                             System.Windows.Forms.Application.DoEvents();
                         // The temporary folder is deleted before the output check, so the result
-                        // depends only on whether outputFile was written.
+                        // depends only on the repack and on whether outputFile was written.
                         if(System.IO.Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\tmpRecoveryPort"))
                         DeleteDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\tmpRecoveryPort");
-                        if (System.IO.File.Exists(outputFile))
+                        if (repacked && System.IO.File.Exists(outputFile))
                             return true;
                         else
                             return false;

@@ -34,12 +34,10 @@ namespace AMLApi
             get { return updatePath; }
             set
             {
-                // A path that is missing or not an existing file is rejected. The current path is
-                // then wrapped in quotes instead, and callers quote it again.
+                // A path that is missing or not an existing file is rejected; the current path
+                // stays as it is, since callers add the quotes.
                 if (value != null && !string.IsNullOrWhiteSpace(value) && File.Exists(value))
                     updatePath = value;
-                else
-                    updatePath = '"' + updatePath + '"';
             }
         }
 
@@ -82,22 +80,21 @@ namespace AMLApi
                 };
 
                 //start the process and wait for it to exit
-                process.Start();
-                // The output is read only after exit, so a tool that fills the redirected pipe
-                // buffer would block on write and never exit.
-                process.WaitForExit();
+                // A tool that cannot be started gives its error as the output.
+                try { process.Start(); }
+                catch (Win32Exception e) { output = e.Message; return; }
+                // The output is read before the wait, so a tool that fills the redirected pipe
+                // buffer is not left blocked on write.
 
                 //capture the output
                 output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
                 //close the process
                 process.Dispose();
             });
             shell.Start();
             while (shell.IsAlive) Application.DoEvents();
-            // Cleared here, after the worker thread ends, so every shell call releases the lock
-            // taken in BurnPartition, including the polling and scan calls that never set it.
-            Occupied = false;
             if (LogOutput) Logger(output);
             return output.Replace("\r\n", "\n");
         }
@@ -118,10 +115,12 @@ namespace AMLApi
         /// <returns>If successful console output</returns>
         public string BurnPartition(int deviceIndex, string partitionName, string filePath)
         {
-            MessageBox.Show("\"" + updatePath + "\"" + " partition dev" + deviceIndex + " " + partitionName + " \"" + filePath + "\"");
             while (Occupied) Application.DoEvents();
             Occupied = true;
-            return BackgroundShell("\"" + updatePath + "\"", " partition dev" + deviceIndex + " \"" + EscapeArgument(partitionName) + "\" \"" + EscapeArgument(filePath) + "\"");
+            // Released only when this burn's shell call returns, not by the polling's scans.
+            string output = BackgroundShell("\"" + updatePath + "\"", " partition dev" + deviceIndex + " \"" + EscapeArgument(partitionName) + "\" \"" + EscapeArgument(filePath) + "\"");
+            Occupied = false;
+            return output;
         }
         public string Scan
         {
@@ -162,6 +161,14 @@ namespace AMLApi
                 OnDeviceRemoved();
             CharCount = BackgroundShell("\"" + updatePath + "\"", " scan mptool").Length;
             LogOutput = true;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // Stops the polling along with the component.
+            if (disposing)
+                EventInit.Dispose();
+            base.Dispose(disposing);
         }
         #endregion
 
