@@ -34,22 +34,22 @@ namespace RecoveryConverterModule
 
             if (System.IO.File.Exists(inputFile))
             {
-                DeviceSelector selectorSince = new DeviceSelector();
-                selectorSince.ShowDialog();
+                DeviceSelector selector = new DeviceSelector();
+                selector.ShowDialog();
                 // ProcessorType stays 0 unless a chip button was clicked, so any other value ends
                 // the conversion.
-                if (selectorSince.ProcessorType == 1 || selectorSince.ProcessorType == 2)
+                if (selector.ProcessorType == 1 || selector.ProcessorType == 2)
                 {
-                    if(selectorSince.ProcessorType ==1)
+                    if(selector.ProcessorType ==1)
                     LogInstance.Log(LogLineHead + "Converting S905W based recovery");
-                    if(selectorSince.ProcessorType == 2)
+                    if(selector.ProcessorType == 2)
                     LogInstance.Log(LogLineHead + "Converting S905X/S912 based recovery");
                     System.IO.Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort");
                     AmlUnpacker2.Unpacker AMLUnpacker = new AmlUnpacker2.Unpacker(LogInstance);
                     LogInstance.Log(LogLineHead + "Attempting recovery unpack");
                     // The unpack runs on a worker thread while this loop pumps UI messages,
                     // keeping the window responsive until the thread ends.
-                    System.Threading.Thread tment = new System.Threading.Thread(() =>
+                    System.Threading.Thread unpackThread = new System.Threading.Thread(() =>
                     {
                         System.IO.Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery");
                         if (!AMLUnpacker.UnpackKernel(inputFile, AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery"))
@@ -58,8 +58,8 @@ namespace RecoveryConverterModule
                             System.Windows.Forms.MessageBox.Show("Failed to unpack the recovery.\nOperation will not continue.", "Could not unpack recovery");
                         }
                     });
-                    tment.Start();
-                    while (tment.IsAlive)
+                    unpackThread.Start();
+                    while (unpackThread.IsAlive)
                         System.Windows.Forms.Application.DoEvents();
 
 
@@ -91,9 +91,9 @@ namespace RecoveryConverterModule
                         // ExtractToDirectory throws if the zip is missing or if a file it extracts
                         // already exists, which is why the ramdisk folder is recreated empty just
                         // before.
-                        if (selectorSince.ProcessorType == 1)
+                        if (selector.ProcessorType == 1)
                             System.IO.Compression.ZipFile.ExtractToDirectory(bin + "S905w.zip", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk");
-                        if (selectorSince.ProcessorType == 2)
+                        if (selector.ProcessorType == 2)
                             System.IO.Compression.ZipFile.ExtractToDirectory(bin + "S905x_S912.zip", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk");
 
                         // Revert Contexts
@@ -110,14 +110,14 @@ namespace RecoveryConverterModule
                             System.IO.File.Copy(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\plat_file_contexts", AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery\\ramdisk\\plat_file_contexts", true);
 
                         bool repacked = false;
-                        System.Threading.Thread tmerpt = new System.Threading.Thread(() =>
+                        System.Threading.Thread repackThread = new System.Threading.Thread(() =>
                         {
 
                             LogInstance.Log(LogLineHead + "Attempting rebuild of recovery..");
                             repacked = AMLUnpacker.RepackKernel(AppDomain.CurrentDomain.BaseDirectory + "tmpRecoveryPort\\recovery", outputFile);
                         });
-                        tmerpt.Start();
-                        while (tmerpt.IsAlive)
+                        repackThread.Start();
+                        while (repackThread.IsAlive)
                             System.Windows.Forms.Application.DoEvents();
                         // The temporary folder is deleted before the output check, so the result
                         // depends only on the repack and on whether outputFile was written.
@@ -160,7 +160,7 @@ namespace RecoveryConverterModule
         private void DeleteDirectory(string inputDirectory)
         {
             LogInstance.Log(LogLineHead + "Rescursive delete \"" + inputDirectory + "\"");
-            System.Threading.Thread tmerptthmrerme = new System.Threading.Thread(() =>
+            System.Threading.Thread deleteThread = new System.Threading.Thread(() =>
             {
                         try
                         {
@@ -175,8 +175,8 @@ namespace RecoveryConverterModule
                         }
             });
 
-            tmerptthmrerme.Start();
-            while (tmerptthmrerme.IsAlive)
+            deleteThread.Start();
+            while (deleteThread.IsAlive)
                 System.Windows.Forms.Application.DoEvents();
         }
 
