@@ -138,7 +138,7 @@ namespace AMLApi
         public string Devices()
         {
             var buf = "";
-            var txt = BackgroundShell("\"" + updatePath + "\"", " scan mptool").ToString().Replace("\r\n", "\n").Split('\n');
+            var txt = BackgroundShell("\"" + updatePath + "\"", " scan mptool").Replace("\r\n", "\n").Split('\n');
             // Only lines containing ".USB" are kept, each ending with ';'. The result is an empty
             // string when no device is found.
             foreach (var item in txt)
